@@ -135,6 +135,7 @@ try
         loadMilliseconds = timer.ElapsedMilliseconds,
         maxLength = 100 * 1024 * 1024,
         inMemory = true,
+        engineCacheDisabled = true,
     });
 
     // The worker serves at most 4096 scans and then exits with 0. The sequence must count up from

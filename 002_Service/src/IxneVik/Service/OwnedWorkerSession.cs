@@ -5,6 +5,7 @@ using System.IO.Pipes;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading.Channels;
+using IxneVik.EngineWorker;
 namespace IxneVik.Service;
 internal sealed class OwnedWorkerSession:IAsyncDisposable
 {
@@ -58,8 +59,9 @@ internal sealed class OwnedWorkerSession:IAsyncDisposable
         try
         {
             WorkerFiles.PrivateDirectory(directory);
-            // The journal is written before launch and again with the process, which
-            // RecoverOrphans appears to use on a later start to clean up after a crash.
+            // The journal is written before launch and again with the process, so that
+            // RecoverOrphans on a later start can end that same process and remove this folder
+            // after a crash.
             await WorkerFiles.Journal(directory,null);
             string temp=Path.Combine(directory,"native");
             WorkerFiles.PrivateDirectory(temp);
@@ -95,16 +97,16 @@ internal sealed class OwnedWorkerSession:IAsyncDisposable
             using CancellationTokenSource timeout=CancellationTokenSource.CreateLinkedTokenSource(ct);
             timeout.CancelAfter(launch.StartupTimeoutMs);
             using CancellationTokenRegistration stop=timeout.Token.Register(()=>session.Fail());
-            await session.Send(new{protocol=1,type="hello",nonce=session.nonce},timeout.Token);
+            await session.Send(new{protocol=1,action="hello",nonce=session.nonce},timeout.Token);
             JsonElement ready=await session.Next(timeout.Token);
             session.Identity(ready,"ready");
             // The worker must report exactly this version, at least one signature, the same
             // per-file byte limit as WireLimit and a disabled engine cache; any other readiness is
             // refused rather than adapted to.
-            if(ready.GetProperty("version").GetString()!="1.5.4"||ready.GetProperty("signatures").GetUInt32()==0||ready.GetProperty("maxFileBytes").GetInt64()!=WireLimit||!ready.GetProperty("engineCacheDisabled").GetBoolean())
+            if(ready.GetProperty("engineVersion").GetString()!="1.5.4"||ready.GetProperty("signatures").GetUInt32()==0||ready.GetProperty("maxLength").GetInt64()!=WireLimit||!ready.GetProperty("engineCacheDisabled").GetBoolean())
                 throw new InvalidDataException("Worker readiness rejected.");
             long version=ready.GetProperty("databaseVersion").GetInt64();
-            long timestamp=ready.GetProperty("databaseTimestamp").GetInt64();
+            long timestamp=ready.GetProperty("databaseTime").GetInt64();
             if(version<0||timestamp<0||timestamp>DateTimeOffset.UtcNow.AddDays(1).ToUnixTimeSeconds())
                 throw new InvalidDataException("Worker database state rejected.");
             // The definitions are fingerprinted before launch and again after the worker loads
@@ -169,7 +171,7 @@ internal sealed class OwnedWorkerSession:IAsyncDisposable
     {
         Healthy();
         if(length is<0 or>WireLimit||!WorkerFiles.Hash(hash)||sequence>=4095)throw new InvalidDataException("Worker request rejected.");
-        WorkerFiles.Ordinary(snapshot,false);
+        Paths.RequireOrdinary(snapshot,false);
         await using FileStream file=new(snapshot,FileMode.Open,FileAccess.Read,FileShare.Read,65536,FileOptions.Asynchronous|FileOptions.SequentialScan);
         // The snapshot is re-hashed here and compared with the caller's length and hash, so the
         // bytes streamed to the worker are exactly the ones the verdict will be attributed to.
@@ -184,18 +186,18 @@ internal sealed class OwnedWorkerSession:IAsyncDisposable
         // The sequence is raised before sending so that a reply echoing an older number is
         // rejected; it is capped at 4095, after which CanAccept and Scan refuse further requests.
         int next=++sequence;
-        await Send(new{protocol=1,type="scan",nonce,sequence=next,length,sha256=hash},timeout.Token);
+        await Send(new{protocol=1,action="scan",nonce,sequence=next,length,sha256=hash},timeout.Token);
         await file.CopyToAsync(process.StandardInput.BaseStream,65536,timeout.Token);
         await process.StandardInput.BaseStream.FlushAsync(timeout.Token);
         JsonElement response=await Next(timeout.Token);
         Identity(response,"result");
         if(response.GetProperty("sequence").GetInt32()!=next)throw new InvalidDataException("Worker sequence rejected.");
         JsonElement payload=response.GetProperty("result");
-        string verdict=payload.GetProperty("verdict").GetString()??"";
+        string verdict=payload.GetProperty("status").GetString()??"";
         string actualHash=payload.GetProperty("sha256").GetString()??"";
-        long actualLength=payload.GetProperty("bytes").GetInt64();
-        bool complete=payload.GetProperty("inspectionComplete").GetBoolean();
-        long duration=payload.GetProperty("durationMs").GetInt64();
+        long actualLength=payload.GetProperty("length").GetInt64();
+        bool complete=payload.GetProperty("trusted").GetBoolean();
+        long duration=payload.GetProperty("elapsedMilliseconds").GetInt64();
         JsonElement detectionValues=payload.GetProperty("detections");
         if(detectionValues.ValueKind!=JsonValueKind.Array||detectionValues.GetArrayLength()>8)throw new InvalidDataException("Worker detections rejected.");
         string[] detections=detectionValues.EnumerateArray().Select(item=>item.GetString()??"").ToArray();
@@ -220,7 +222,7 @@ internal sealed class OwnedWorkerSession:IAsyncDisposable
     private static bool Limited(string name)=>new[]{"Heuristics.Limits.","Heuristics.Encrypted.","Heuristics.Broken."}.Any(prefix=>name.StartsWith(prefix,StringComparison.Ordinal));
     private void Identity(JsonElement value,string type)
     {
-        if(value.GetProperty("type").GetString()!=type||value.GetProperty("protocol").GetInt32()!=1||value.GetProperty("nonce").GetString()!=nonce)
+        if(value.GetProperty("action").GetString()!=type||value.GetProperty("protocol").GetInt32()!=1||value.GetProperty("nonce").GetString()!=nonce)
             throw new InvalidDataException("Worker identity rejected.");
     }
     private void Healthy(){if(failure is not null||process.HasExited)throw new IOException("Worker unavailable.");}

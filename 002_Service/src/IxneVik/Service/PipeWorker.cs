@@ -3,8 +3,6 @@ using System.Security.AccessControl;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text.Json;
-using IxneVik.Core;
-using IxneVik.Scanner;
 
 namespace IxneVik.Service;
 

@@ -29,8 +29,8 @@ public sealed record ServiceConfig(string EnginePath, string DatabasePath, strin
         {
             if (WorkerPath is null || !Path.IsPathFullyQualified(WorkerPath) || !WorkerFiles.Hash(WorkerSha256) || !WorkerFiles.Hash(LibrarySha256)) throw new InvalidDataException("Pinned worker configuration required.");
         }
-        // Staging storage and a 32-byte client key must already exist; a missing key file throws
-        // from ReadAllBytes rather than producing this message.
-        if (!Directory.Exists(StagingPath) || File.ReadAllBytes(TokenPath).Length != 32) throw new InvalidDataException("Run the installer to provision service storage.");
+        // Staging storage and a 32-byte client key must already exist; a missing key file gives
+        // the same message.
+        if (!Directory.Exists(StagingPath) || !File.Exists(TokenPath) || File.ReadAllBytes(TokenPath).Length != 32) throw new InvalidDataException("Run the installer to provision service storage.");
     }
 }
