@@ -169,7 +169,7 @@ public sealed class ClamScanner : IAsyncDisposable
         {
             // Start cleans up what it launched; a cleanup that failed there is retried before the
             // next start.
-            if (error is WorkerCleanupException cleanup) cleanupRetry = cleanup.Retry;
+            if (error is WorkerCleanupException cleanup) cleanupRetry = cleanup.Retry ?? cleanupRetry;
             logger.LogError("Engine worker could not start: {Error}", error.GetType().Name);
             status = Failed;
         }
@@ -179,7 +179,9 @@ public sealed class ClamScanner : IAsyncDisposable
         }
     }
 
-    /// <summary>Runs one cleanup; a failure is logged and its retry kept for the next start.</summary>
+    /// <summary>
+    /// Runs one cleanup; a failure is logged and its retry, where it has one, kept for the next start.
+    /// </summary>
     private async Task Clean(Func<Task> cleanup)
     {
         try
@@ -188,7 +190,7 @@ public sealed class ClamScanner : IAsyncDisposable
         }
         catch (WorkerCleanupException error)
         {
-            cleanupRetry = error.Retry;
+            cleanupRetry = error.Retry ?? cleanupRetry;
             logger.LogWarning("Engine worker cleanup failed at {Step}: {Error}", error.Step ?? "launch",
                 error.InnerException?.GetType().Name);
         }

@@ -90,7 +90,8 @@ internal static partial class WorkerFiles
     /// </summary>
     public static void RecoverOrphans(string stateRoot)
     {
-        foreach (var directory in Directory.EnumerateDirectories(stateRoot))
+        // Listed in full first, since each folder is removed inside the loop.
+        foreach (var directory in Directory.GetDirectories(stateRoot))
         {
             if (!WorkerFolderName().IsMatch(Path.GetFileName(directory))) continue;
             var journal = Path.Combine(directory, JournalName);
