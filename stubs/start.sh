@@ -32,7 +32,7 @@ mkdir -p "$dev/database" "$dev/engine"
 
 gcc -shared -fPIC -O2 -Wall -o "$dev/engine/libclamav.dll" "$root/stubs/libclamav/clamav-1.5.4.c" -lclamav
 ln -s "$(command -v clamscan)" "$dev/engine/clamscan"
-dotnet publish "$root/001_EngineWorker" -c Release --use-current-runtime --self-contained false \
+dotnet publish "$root/IxneVik.EngineWorker" -c Release --use-current-runtime --self-contained false \
   -p:PublishSingleFile=true -p:DebugType=none -o "$dev/worker" --nologo -v quiet
 
 cat > "$dev/freshclam.conf" <<EOF
@@ -66,5 +66,5 @@ cat > "$dev/service.json" <<EOF
 EOF
 
 if $start; then
-  exec dotnet run --project "$root/002_Service" -- --console --config "$dev/service.json"
+  exec dotnet run --project "$root/IxneVik.Service" -- --console --config "$dev/service.json"
 fi
