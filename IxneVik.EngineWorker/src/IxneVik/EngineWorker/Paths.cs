@@ -53,9 +53,8 @@ internal static class Paths
         }
         // On Windows, the allowed set is the current user, LocalSystem and the Administrators
         // group.
-        var ownerText = WindowsIdentity.GetCurrent().User?.Value
+        var owner = WindowsIdentity.GetCurrent().User?.Value
             ?? throw new InvalidDataException("temp_identity");
-        var owner = ownerText;
         var allowed = new HashSet<string>(StringComparer.Ordinal)
         {
             owner,

@@ -32,7 +32,7 @@ internal sealed class OwnedWorkerSession:IAsyncDisposable
     private int sequence;
     private bool disposed;
     private bool reaped;
-    internal const long WireLimit=104857600;
+    internal const long WireLimit=Wire.MaxFileBytes;
     internal WorkerReady Ready{get;private set;}
     internal int Pid=>process.Id;
     internal bool CanAccept=>!reaped&&failure is null&&!process.HasExited&&sequence<4095;

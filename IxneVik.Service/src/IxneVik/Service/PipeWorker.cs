@@ -109,9 +109,8 @@ public sealed class PipeWorker(ServiceConfig config, ClamScanner scanner, Defini
                 // after a successful handshake.
                 if (action != "scan" || !status.ManualScanAvailable) throw new InvalidDataException("Scan unavailable.");
                 var length = request.RootElement.GetProperty("length").GetInt64();
-                // 104857600 bytes is 100 MiB; a length of zero is accepted and produces an empty
-                // snapshot.
-                if (length is < 0 or > 104857600) throw new InvalidDataException("File size limit.");
+                // A length of zero is accepted and produces an empty snapshot.
+                if (length is < 0 or > Wire.MaxFileBytes) throw new InvalidDataException("File size limit.");
                 hasSlot = await scanSlot.WaitAsync(TimeSpan.FromSeconds(2), ct);
                 if (!hasSlot)
                 {
@@ -122,16 +121,15 @@ public sealed class PipeWorker(ServiceConfig config, ClamScanner scanner, Defini
                 // changed since startup.
                 if (!StagingProtection.Ensure(config.StagingPath, logger))
                 {
-                    await Wire.Send(pipe, new { type = "result", result = new ScanResult("error", null, 0, [], "La carpeta temporal de análisis perdió su protección y IxneVik no pudo restaurarla. El análisis manual queda detenido; reinstala IxneVik para repararla.", 0) }, ct);
+                    await Wire.Send(pipe, new { type = "result", result = new ScanResult("error", null, 0, [], StagingProtection.BrokenMessage, 0) }, ct);
                     return;
                 }
                 StagingRecovery.RemoveOrphans(config.StagingPath, DateTimeOffset.UtcNow, logger);
                 // The client must not start sending file bytes until it receives "ready".
                 await Wire.Send(pipe, new { type = "ready" }, ct);
-                var temporaryFiles = config.StagingPath;
                 // A random name plus FileMode.CreateNew means an existing file is never reused or
                 // overwritten.
-                snapshot = Path.Combine(temporaryFiles, Guid.NewGuid().ToString("N") + ".scan");
+                snapshot = Path.Combine(config.StagingPath, Guid.NewGuid().ToString("N") + ".scan");
                 using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
                 await using (var target = new FileStream(snapshot, FileMode.CreateNew, FileAccess.Write, FileShare.None, 65536, FileOptions.Asynchronous))
                 {
