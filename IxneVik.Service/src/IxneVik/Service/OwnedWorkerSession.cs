@@ -1,7 +1,5 @@
-using System.Buffers;
 using System.ComponentModel;
 using System.Diagnostics;
-using System.IO.Pipes;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading.Channels;
