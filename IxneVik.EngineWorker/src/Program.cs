@@ -99,10 +99,10 @@ try
     if (OperatingSystem.IsWindows())
     {
         // The certificate directory ships beside the native library.
-        var certificateTextDb = Path.Combine(Path.GetDirectoryName(library)!, "certs");
-        Paths.RequireOrdinary(certificateTextDb, true);
-        Paths.RequireOrdinary(Path.Combine(certificateTextDb, "clamav.crt"), false);
-        ClamNative.Check(ClamNative.SetString(engine, ClamNative.CvdCertificates, certificateTextDb));
+        var certificateDirectory = Path.Combine(Path.GetDirectoryName(library)!, "certs");
+        Paths.RequireOrdinary(certificateDirectory, true);
+        Paths.RequireOrdinary(Path.Combine(certificateDirectory, "clamav.crt"), false);
+        ClamNative.Check(ClamNative.SetString(engine, ClamNative.CvdCertificates, certificateDirectory));
     }
     phase = "database_load";
     // The database path was checked earlier, so only ordinary files and tmp directories are
